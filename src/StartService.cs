@@ -595,7 +595,7 @@ namespace eSealsClientService
             }
             byte[] temp = tempSigner.GetSignature();
 
-            IList certList = new ArrayList();
+            IList<SignerInformation> certList = new List<SignerInformation>();
             certList.Add(tempSigner);
 
             cmsd = CmsSignedData.ReplaceSigners(cmsd, new SignerInformationStore(certList));
@@ -612,12 +612,12 @@ namespace eSealsClientService
         {
             PdfReader reader = new PdfReader(pdf);
             AcroFields af = reader.AcroFields;
-            IList names = af.GetSignatureNames();
+            IList<string> names = af.GetSignatureNames();
             string name;
             foreach (string tmp in names)
             {
                 name = tmp;
-                PdfPKCS7 pkcs7 = af.VerifySignature(name);
+                PdfPkcs7 pkcs7 = af.VerifySignature(name);
                 if (!pkcs7.Verify())
                 {
                     reader.Close();
