@@ -200,7 +200,7 @@ namespace eSealsClientService.Tests
             Assert.Equal("success", Stamp("stampInvisible", "{\"sealId\":1}"));
             Assert.Equal("success", Verify(path));
             PdfReader reader = new PdfReader(path);
-            Assert.Equal(1, reader.AcroFields.GetSignatureNames().Count);
+            Assert.Single(reader.AcroFields.GetSignatureNames());
             Assert.All(Enumerable.Range(1, 3), page => Assert.Empty(XObjects(reader, page)));
         }
 
