@@ -123,6 +123,7 @@ namespace eSealsClientService
                             }
                             catch (Exception)
                             {
+                                clientSocket.Close();
                             }
                         }));
                         thrHandler.Start();
@@ -192,6 +193,10 @@ namespace eSealsClientService
                     m_LoadFilePath = HttpUtility.UrlDecode(m_LoadFilePath, System.Text.Encoding.GetEncoding("utf-8"));
                     //去掉#,合法文件名是不支持#的
                     m_LoadFilePath = m_LoadFilePath.Replace("#", "");
+                    if (!m_LoadFilePath.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw new Exception("只能加载PDF文档。");
+                    }
                     using (FileStream fs = new FileStream(m_LoadFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         fileContent = new byte[fs.Length];
@@ -213,6 +218,7 @@ namespace eSealsClientService
             }
             else if (url.IndexOf("getSeal") > -1)
             {
+                lock (m_SealInfoList)
                 try
                 {
                     Console.WriteLine("0.getSeal========>>获取印章");
@@ -426,6 +432,8 @@ namespace eSealsClientService
 
             // Let's take the requested resource from folder 'WebRoot'
             url = url.Replace("/", "\\").Replace("\\..", "");
+            while (url.IndexOf("\\..") > -1)
+                url = url.Replace("\\..", "");
             start = url.LastIndexOf('.') + 1;
             //如果url最后部分包含小数点（.）,只读取想要的文件类型
             if (start > 0)
@@ -442,6 +450,8 @@ namespace eSealsClientService
                     else
                         notFound(clientSocket);
                 }
+                else
+                    notFound(clientSocket);
             }
             else
             //如果url最后部分不包含小数点（.）,则直接在这个目录的根下，搜索index.htm和index.html

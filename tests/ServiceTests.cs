@@ -139,6 +139,7 @@ namespace eSealsClientService.Tests
             Assert.Contains("<title>电子签章</title>", Call("GET", "/"));
             Assert.Contains("<title>电子签章</title>", Call("GET", "/index.html"));
             Assert.StartsWith("HTTP/1.1 404 Not Found", Call("GET", "/missing.html"));
+            Assert.StartsWith("HTTP/1.1 404 Not Found", Call("GET", "/readme.md"));
             Assert.StartsWith("HTTP/1.1 501 Not Implemented", Call("PUT", "/x"));
         }
 
@@ -152,6 +153,9 @@ namespace eSealsClientService.Tests
                 Assert.StartsWith("HTTP/1.1 200 OK", Encoding.UTF8.GetString(response));
                 Assert.Equal(file, response.Skip(response.Length - file.Length));
             }
+            string notes = Path.Combine(m_Fixture.Folder, "notes.txt");
+            File.WriteAllText(notes, "not a PDF");
+            Assert.Equal("loadFile错误信息：只能加载PDF文档。", Body(Call("GET", "/loadFile?path=" + notes)));
         }
 
         [Fact]
