@@ -623,10 +623,8 @@ namespace eSealsClientService
             PdfReader reader = new PdfReader(pdf);
             AcroFields af = reader.AcroFields;
             IList<string> names = af.GetSignatureNames();
-            string name;
-            foreach (string tmp in names)
+            foreach (string name in names)
             {
-                name = tmp;
                 PdfPkcs7 pkcs7 = af.VerifySignature(name);
                 if (!pkcs7.Verify())
                 {
